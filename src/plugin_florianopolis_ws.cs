@@ -143,6 +143,8 @@ namespace plugins
             else
             {
                 resposta = nfsecomum.Rotinas.OperacaoNaoImplementada("ConsultarNfseRps");
+                nfsecomum.Log.WriteLine("RESPOSTA convertida\r\n" + resposta);
+                return;
             }
 
             String inscrMun = envio.ConsultarNfseRpsEnvio.Prestador.InscricaoMunicipal;
