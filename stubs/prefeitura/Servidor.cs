@@ -3,6 +3,7 @@
 // Início: mono prefeitura.exe <prefixo, ex. http://127.0.0.1:8089/api/v1/> <arquivo de configuração>
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -100,7 +101,7 @@ namespace prefeitura
             return Json(404, "");
         }
 
-        Resposta Token(string autorizacao, System.Collections.Specialized.NameValueCollection formulario)
+        Resposta Token(string autorizacao, NameValueCollection formulario)
         {
             string basico = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(cliente["client_id"] + ":" + cliente["client_secret"]));
             Usuario usuario = usuarios.FirstOrDefault(u => u.Login == formulario["username"] && Md5(u.Senha) == formulario["password"]);
