@@ -339,7 +339,7 @@ namespace plugins
                 #region Observações
                 if (envio.ComplementoRps[0].Observacao != null)
                 {
-                    xmlEnvio = xmlEnvio + "<dadosAdicionais>" + envio.ComplementoRps[0].Observacao + "</dadosAdicionais>\r";
+                    xmlEnvio = xmlEnvio + "<dadosAdicionais>" + TextoXml(envio.ComplementoRps[0].Observacao) + "</dadosAdicionais>\r";
                 }
                 #endregion
                 xmlEnvio = xmlEnvio + "<dataEmissao>" + infDeclacao.Rps.DataEmissao.ToString("yyyy-MM-dd") + "</dataEmissao>\r";
@@ -417,7 +417,7 @@ namespace plugins
                         }
 
 
-                        xmlEnvio = xmlEnvio + "<descricaoServico>" + envio.ComplementoServicos[i].Servico.Discriminacao + "</descricaoServico>\r" + "<idCNAE>" + xmlIdItemListaServico + "</idCNAE>\r";
+                        xmlEnvio = xmlEnvio + "<descricaoServico>" + TextoXml(envio.ComplementoServicos[i].Servico.Discriminacao) + "</descricaoServico>\r" + "<idCNAE>" + xmlIdItemListaServico + "</idCNAE>\r";
                         if ((serv.Valores.DescontoCondicionadoSpecified && serv.Valores.DescontoCondicionado > 0) || (serv.Valores.DescontoIncondicionadoSpecified && serv.Valores.DescontoIncondicionado > 0) || (serv.Valores.ValorDeducoesSpecified && serv.Valores.ValorDeducoes > 0))
                         {
                             xmlEnvio = xmlEnvio + "<quantidade>1</quantidade>\r<valorTotal>" + serv.Valores.ValorServicos + "</valorTotal>\r<valorUnitario>" + serv.Valores.ValorServicos + "</valorUnitario>\r";
@@ -471,7 +471,7 @@ namespace plugins
                 ibge.tomador_CodMunicipio = tom.Endereco.CodigoMunicipio;
                 ibge.tomador_uf = tom.Endereco.Uf;
                 xmlEnvio = "<?xml version=\"1.0\"?>\r<xmlProcessamentoNfpse>\r";
-                xmlEnvio = xmlEnvio + "<bairroTomador>" + tom.Endereco.Bairro + "</bairroTomador>\r";
+                xmlEnvio = xmlEnvio + "<bairroTomador>" + TextoXml(tom.Endereco.Bairro) + "</bairroTomador>\r";
 
                 //da inserções de base calculo 
                 baseCalculo = 0;
@@ -504,16 +504,16 @@ namespace plugins
                 xmlEnvio = xmlEnvio + "<codigoPostalTomador>" + tom.Endereco.Cep + "</codigoPostalTomador>\r";
                 if (tom.Endereco.Complemento != null)
                 {
-                    xmlEnvio = xmlEnvio + "<complementoEnderecoTomador>" + tom.Endereco.Complemento + "</complementoEnderecoTomador>\r";
+                    xmlEnvio = xmlEnvio + "<complementoEnderecoTomador>" + TextoXml(tom.Endereco.Complemento) + "</complementoEnderecoTomador>\r";
                 }
                 if (envio.ComplementoRps[0].Observacao != null)
                 {
-                    xmlEnvio = xmlEnvio + "<dadosAdicionais>" + envio.ComplementoRps[0].Observacao + "</dadosAdicionais>\r";
+                    xmlEnvio = xmlEnvio + "<dadosAdicionais>" + TextoXml(envio.ComplementoRps[0].Observacao) + "</dadosAdicionais>\r";
                 }
                 xmlEnvio = xmlEnvio + "<dataEmissao>" + infDeclacao.Rps.DataEmissao.ToString("yyyy-MM-dd") + "</dataEmissao>\r";
                 if (tom.Contato != null && tom.Contato.Email != null)
                 {
-                    xmlEnvio = xmlEnvio + "<emailTomador>" + tom.Contato.Email + "</emailTomador>\r";
+                    xmlEnvio = xmlEnvio + "<emailTomador>" + TextoXml(tom.Contato.Email) + "</emailTomador>\r";
                 }
 
                 xmlEnvio = xmlEnvio + "<identificacaoTomador>" + tom.IdentificacaoTomador.CpfCnpj.Item + "</identificacaoTomador>\r";
@@ -591,7 +591,7 @@ namespace plugins
                         }
 
 
-                        xmlEnvio = xmlEnvio + "<descricaoServico>" + envio.ComplementoServicos[i].Servico.Discriminacao + "</descricaoServico>\r" + "<idCNAE>" + xmlIdItemListaServico + "</idCNAE>\r";
+                        xmlEnvio = xmlEnvio + "<descricaoServico>" + TextoXml(envio.ComplementoServicos[i].Servico.Discriminacao) + "</descricaoServico>\r" + "<idCNAE>" + xmlIdItemListaServico + "</idCNAE>\r";
                         if ((serv.Valores.DescontoCondicionadoSpecified && serv.Valores.DescontoCondicionado > 0) || (serv.Valores.DescontoIncondicionadoSpecified && serv.Valores.DescontoIncondicionado > 0) || (serv.Valores.ValorDeducoesSpecified && serv.Valores.ValorDeducoes > 0))
                         {
                             xmlEnvio = xmlEnvio + "<quantidade>1</quantidade>\r<valorTotal>" + serv.Valores.ValorServicos + "</valorTotal>\r<valorUnitario>" + serv.Valores.ValorServicos + "</valorUnitario>\r";
@@ -625,13 +625,13 @@ namespace plugins
                 #endregion
 
                 tom.Endereco.CodigoPaisSpecified = true;
-                xmlEnvio = xmlEnvio + "<logradouroTomador>" + tom.Endereco.Endereco + "</logradouroTomador>\r";
+                xmlEnvio = xmlEnvio + "<logradouroTomador>" + TextoXml(tom.Endereco.Endereco) + "</logradouroTomador>\r";
 
                 if (tomadorEstrangeiro(tom))
-                    xmlEnvio = xmlEnvio + "<nomeMunicipioTomador>" + natOpe + "</nomeMunicipioTomador>\r";
+                    xmlEnvio = xmlEnvio + "<nomeMunicipioTomador>" + TextoXml(natOpe) + "</nomeMunicipioTomador>\r";
 
                 xmlEnvio = xmlEnvio + "<numeroAEDF>" + Funcoes.FunGenericas.BuscaComplementosConfigurador(envio.ComplementoLote.DadosPrestador.IdentificacaoPrestador.CpfCnpj.Item, "AEDF") + "</numeroAEDF>\r";
-                xmlEnvio = xmlEnvio + "<numeroEnderecoTomador>" + tom.Endereco.Numero + "</numeroEnderecoTomador>\r";
+                xmlEnvio = xmlEnvio + "<numeroEnderecoTomador>" + TextoXml(tom.Endereco.Numero) + "</numeroEnderecoTomador>\r";
 
                 // tomador fora do brasil
                 string paisTomador = "1058";
@@ -659,8 +659,8 @@ namespace plugins
                 }
                 xmlEnvio = xmlEnvio + "<paisTomador>" + paisTomador + "</paisTomador>\r";
 
-                xmlEnvio = xmlEnvio + "<razaoSocialTomador>" + tom.RazaoSocial + "</razaoSocialTomador>\r";
-                xmlEnvio = xmlEnvio + "<telefoneTomador>" + tom.Contato.Telefone + "</telefoneTomador>\r";
+                xmlEnvio = xmlEnvio + "<razaoSocialTomador>" + TextoXml(tom.RazaoSocial) + "</razaoSocialTomador>\r";
+                xmlEnvio = xmlEnvio + "<telefoneTomador>" + TextoXml(tom.Contato != null ? tom.Contato.Telefone : null) + "</telefoneTomador>\r";
                 if (!tomadorEstrangeiro(tom))
                     xmlEnvio = xmlEnvio + "<ufTomador>" + tom.Endereco.Uf + "</ufTomador>\r";
                 if (issZerado) xmlEnvio = xmlEnvio + "<valorISSQN>0</valorISSQN>\r";
@@ -776,6 +776,10 @@ namespace plugins
             String dataEmissao = "";
 
             LeRespostaJson(notaPref, out cancelada, out numero, out codigoVerificacao, out dataEmissao);
+            if (numero == "")
+            {
+                return "<ConsultarLoteRpsResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>3</Situacao><ListaMensagemRetorno><MensagemRetorno><Codigo>E99</Codigo><Mensagem>Nota não encontrada na base de dados da Prefeitura</Mensagem><Correcao>Verificar Log do integrador para identificar erro.</Correcao></MensagemRetorno></ListaMensagemRetorno></ConsultarLoteRpsResposta>";
+            }
 
             resp = "<ConsultarLoteRpsResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>4</Situacao><ListaNfse><CompNfse><Nfse><InfNfse><Numero>" + numero + "</Numero><CodigoVerificacao>" + codigoVerificacao + "</CodigoVerificacao><DataEmissao>" + dataEmissao + "T00:00:00</DataEmissao><DeclaracaoPrestacaoServico><InfDeclaracaoPrestacaoServico><Rps><IdentificacaoRps><Numero>" + Rps.numero + "</Numero><Serie>" + Rps.serie + "</Serie><Tipo>" + Rps.tipo + "</Tipo>" +
                 "</IdentificacaoRps>" +
@@ -795,6 +799,11 @@ namespace plugins
             String dataEmissao = "";
 
             LeRespostaJson(notaPref, out cancelada, out numero, out codigoVerificacao, out dataEmissao);
+            if (numero == "")
+            {
+                // sem nota na resposta da prefeitura: a mesma mensagem de erro da consulta por protocolo
+                return converteConsultarLoteRpsResposta(notaPref);
+            }
 
             resp = "<ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>4</Situacao><ListaNfse><CompNfse><Nfse><InfNfse><Numero>" 
                 + numero + "</Numero><CodigoVerificacao>" + codigoVerificacao + "</CodigoVerificacao><DataEmissao>" 
@@ -812,7 +821,7 @@ namespace plugins
         public String converteConsultarNfseResposta(String notaPref, BeltaroConsultarNfseEnvio envio)
         {
             String resp = "";
-            if (notaPref != "")
+            if (notaPref.Contains("\"numero\""))
             {
                 String cancelada = "";
                 String numero = "";
@@ -882,8 +891,9 @@ namespace plugins
                         "<Correcao>99</Correcao></MensagemRetorno></ListaMensagemRetorno></CancelarNfseResposta>";
                 }
             }
-            catch
+            catch (Exception e)
             {
+                nfsecomum.Log.WriteLine("ERRO converteCancelarNfseResposta(): " + e.ToString());
                 resp = "<CancelarNfseResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno><MensagemRetorno><Codigo>E99</Codigo><Mensagem>Erro de exceção no plugin_florianopolis_es</Mensagem><Correcao>Verficiar Log do integrador para identificar erro.</Correcao></MensagemRetorno></ListaMensagemRetorno></CancelarNfseResposta>";
             }
             return resp;
@@ -1123,8 +1133,8 @@ namespace plugins
 
         private int CalcularCFPS(DadosIBGE ibge, sbyte iss_Retido)
         {
-            // Pref: iss_retido = 1 -> Não retido, 2 -> Retido
-            if (iss_Retido == 1)
+            // ABRASF: iss_retido = 1 -> Retido, 2 -> Não retido
+            if (iss_Retido == 2)
             {
                 if (ibge.prestador_CodMunicipio == ibge.tomador_CodMunicipio &&
                     ibge.prestador_CodMunicipio == ibge.servico_CodMunicipio &&
@@ -1159,7 +1169,7 @@ namespace plugins
                     }
                 }
             }
-            if (iss_Retido == 2)
+            if (iss_Retido == 1)
             {
                 if (ibge.prestador_CodMunicipio == ibge.tomador_CodMunicipio &&
                     ibge.prestador_CodMunicipio == ibge.servico_CodMunicipio &&
@@ -1305,6 +1315,13 @@ namespace plugins
                 nfsecomum.Log.WriteLine("ERRO CarregaConsultaRps() - chave " + chave + ": " + e.ToString());
             }
             return eraValido;
+        }
+
+        // texto livre no XML de envio: escapa &, <, >, aspas e apóstrofo, e a vírgula vai como &#44;
+        // para não virar ponto na troca do separador decimal (o XmlDocument a devolve como vírgula)
+        private static string TextoXml(string texto)
+        {
+            return texto == null ? null : System.Security.SecurityElement.Escape(texto).Replace(",", "&#44;");
         }
 
         private bool tomadorEstrangeiro(tcDadosTomador tomadorOrig)

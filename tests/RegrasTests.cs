@@ -51,17 +51,17 @@ public class RegrasTests
     }
 
     [Theory]
-    [InlineData(1, 4205407, "SC", 4205407, 9201)]
-    [InlineData(1, 4216602, "SC", 4205407, 9202)]
-    [InlineData(1, 3550308, "SP", 4205407, 9203)]
-    [InlineData(1, 0, "EX", 4205407, 9204)]
-    [InlineData(1, 4216602, "SC", 4216602, 9205)]
-    [InlineData(1, 3550308, "SP", 3550308, 9206)]
-    [InlineData(1, 0, "EX", 3550308, 9207)]
-    [InlineData(2, 4205407, "SC", 4205407, 9208)]
-    [InlineData(2, 4216602, "SC", 4205407, 9209)]
-    [InlineData(2, 3550308, "SP", 4205407, 9210)]
-    [InlineData(2, 0, "EX", 4205407, 9211)]
+    [InlineData(2, 4205407, "SC", 4205407, 9201)]
+    [InlineData(2, 4216602, "SC", 4205407, 9202)]
+    [InlineData(2, 3550308, "SP", 4205407, 9203)]
+    [InlineData(2, 0, "EX", 4205407, 9204)]
+    [InlineData(2, 4216602, "SC", 4216602, 9205)]
+    [InlineData(2, 3550308, "SP", 3550308, 9206)]
+    [InlineData(2, 0, "EX", 3550308, 9207)]
+    [InlineData(1, 4205407, "SC", 4205407, 9208)]
+    [InlineData(1, 4216602, "SC", 4205407, 9209)]
+    [InlineData(1, 3550308, "SP", 4205407, 9210)]
+    [InlineData(1, 0, "EX", 4205407, 9211)]
     public void CFPS_vem_dos_municipios_do_prestador_do_tomador_e_do_servico(int issRetido, int municipioTomador, string ufTomador, int municipioServico, int cfps)
     {
         tcInfDeclaracaoPrestacaoServico declaracao = envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico;

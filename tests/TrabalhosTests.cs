@@ -110,6 +110,18 @@ public class TrabalhosTests : IClassFixture<ApiPrefeitura>
     }
 
     [Fact]
+    public void Envio_leva_o_texto_livre_como_escrito_e_aceita_tomador_sem_contato()
+    {
+        BeltaroEnviarLoteRpsEnvio envio = Carrega<BeltaroEnviarLoteRpsEnvio>("enviar.xml");
+        envio.ComplementoServicos[0].Servico.Discriminacao = "Sistema, suporte & treinamento <mensal>";
+        envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Tomador.Contato = null;
+        File.Delete("integrador.log");
+
+        Assert.NotNull(Campo(Envia(envio, certificado), "Protocolo"));
+        Assert.Contains("<descricaoServico>Sistema, suporte &amp; treinamento &lt;mensal&gt;</descricaoServico>", File.ReadAllText("integrador.log"));
+    }
+
+    [Fact]
     public void Envio_sincrono_responde_nao_implementado()
     {
         string resposta = "";
@@ -128,6 +140,9 @@ public class TrabalhosTests : IClassFixture<ApiPrefeitura>
         Assert.Equal(protocolo.Split('.')[1], Campo(resposta, "CodigoVerificacao"));
         Assert.Equal("1", Campo(resposta, "Status"));
         Assert.Equal("E00", Campo(ConsultaLote("11222333000181.DESCONHECIDO"), "Codigo"));
+
+        File.WriteAllLines(Path.Combine("lotes", "11222333000181.SEMNOTA"), new[] { "SEMNOTA", "8", "A", "1" });
+        Assert.Equal("E99", Campo(ConsultaLote("11222333000181.SEMNOTA"), "Codigo"));
     }
 
     [Fact]
@@ -138,6 +153,11 @@ public class TrabalhosTests : IClassFixture<ApiPrefeitura>
         string resposta = "";
         plugin.BeltaroConsultarNfseRps(envio, url, certificado, ref resposta);
         Assert.Equal(codigo, Campo(resposta, "CodigoVerificacao"));
+
+        envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Numero = "8";
+        File.WriteAllLines(Path.Combine("lotes", "11222333000181.8.A.1"), new[] { "SEMNOTA" });
+        plugin.BeltaroConsultarNfseRps(envio, url, certificado, ref resposta);
+        Assert.Equal("E99", Campo(resposta, "Codigo"));
 
         envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Numero = "999999";
         plugin.BeltaroConsultarNfseRps(envio, url, certificado, ref resposta);
@@ -169,7 +189,7 @@ public class TrabalhosTests : IClassFixture<ApiPrefeitura>
     }
 
     [Fact]
-    public void Senha_errada_tem_o_token_recusado_e_a_resposta_traz_a_mensagem_da_prefeitura()
+    public void Senha_errada_tem_o_token_recusado_no_envio_e_na_consulta_por_numero()
     {
         BeltaroEnviarLoteRpsEnvio envio = Carrega<BeltaroEnviarLoteRpsEnvio>("enviar.xml");
         envio.Credenciais.Senha = "errada";
@@ -177,6 +197,11 @@ public class TrabalhosTests : IClassFixture<ApiPrefeitura>
 
         Assert.Equal("E99", Campo(resposta, "Codigo"));
         Assert.Equal("Token de acesso inválido ou expirado", Campo(resposta, "Mensagem"));
+
+        BeltaroConsultarNfseEnvio consulta = Carrega<BeltaroConsultarNfseEnvio>("consultarnfse.xml");
+        consulta.Credenciais.Senha = "errada";
+        plugin.BeltaroConsultarNfse(consulta, url, certificado, ref resposta);
+        Assert.DoesNotContain("<ListaNfse>", resposta);
     }
 
     [Fact]
