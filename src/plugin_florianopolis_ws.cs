@@ -265,15 +265,12 @@ namespace plugins
             decimal valorIss = 0;
             decimal valorServico = 0;
             decimal baseCalculo = 0;
-            string xmlFilho;
             int CST;
             bool issZerado = false;
             /////////////////////////////////////////////////////
 
             nfsetipos.tcInfDeclaracaoPrestacaoServico infDeclacao = envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico;
             nfsetipos.tcInfRps inf = infDeclacao.Rps;
-            nfsetipos.tcDadosServico sev = infDeclacao.Servico;
-            nfsetipos.tcValoresDeclaracaoServico val = sev.Valores;
             nfsetipos.tcDadosTomador tom = infDeclacao.Tomador;
 
             String CSTRps = "";
@@ -405,9 +402,6 @@ namespace plugins
                             xmlEnvio = xmlEnvio + "<baseCalculo>" + baseCalculo.ToString() + "</baseCalculo>\r";
                         }
                         xmlEnvio = xmlEnvio + "<cst>" + CST + "</cst>\r";
-
-                        string idAtividade = "";
-                        string idAtividadeCNAE = "";
 
                         //se o parametro usar Lista CNAE estiver =sim procura a lista de acordo com o CNAE, se nao nao encontrar utiliza de forma normal
                         String xmlIdItemListaServico = serv.ItemListaServico.Replace(".", "");
@@ -579,9 +573,6 @@ namespace plugins
                             xmlEnvio = xmlEnvio + "<baseCalculo>" + baseCalculo.ToString() + "</baseCalculo>\r";
                         }
                         xmlEnvio = xmlEnvio + "<cst>" + CST + "</cst>\r";
-
-                        string idAtividade = "";
-                        string idAtividadeCNAE = "";
 
                         //se o parametro usar Lista CNAE estiver =sim procura a lista de acordo com o CNAE, se nao nao encontrar utiliza de forma normal
                         String xmlIdItemListaServico = serv.ItemListaServico.Replace(".", "");
@@ -828,8 +819,6 @@ namespace plugins
                 String codigoVerificacao = "";
                 String dataEmissao = "";
 
-                string[] ret = notaPref.Split(',');
-
                 LeRespostaJson(notaPref, out cancelada, out numero, out codigoVerificacao, out dataEmissao);
 
                 resp = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><ConsultarNfseFaixaResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaNfse><CompNfse><Nfse versao=\"2.00\"><InfNfse><Numero>" 
@@ -967,7 +956,7 @@ namespace plugins
             }
             catch (Exception e)
             {
-                retorno = e.Message; ;
+                retorno = e.Message;
             }
             return retorno;
         }
@@ -1121,13 +1110,13 @@ namespace plugins
         {
             string regimeTrib = Funcoes.FunGenericas.BuscaCampoComplementoServicos(envio, "RegimeSubstituicaoTributaria", DadosCalculoCst.numeroRps, DadosCalculoCst.serieRps, DadosCalculoCst.tipo, DadosCalculoCst.seqServico);
 
-            if (DadosCalculoCst.issRetido == 2 && DadosCalculoCst.simplesNacional == 1)                 return int.Parse("1");
-            else if (DadosCalculoCst.issRetido == 2 && DadosCalculoCst.valorIss > 0)                   return int.Parse("0");
-            else if (DadosCalculoCst.issRetido == 1 && regimeTrib.ToUpper() == "S" && DadosCalculoCst.simplesNacional == 1) return int.Parse("6");
-            else if (DadosCalculoCst.issRetido == 1 && regimeTrib.ToUpper() == "S")                       return int.Parse("4");
-            else if (DadosCalculoCst.issRetido == 1 && DadosCalculoCst.simplesNacional == 2)              return int.Parse("2");
-            else if (DadosCalculoCst.issRetido == 1 && DadosCalculoCst.simplesNacional == 1)              return int.Parse("3");
-            else if (DadosCalculoCst.valorIss == 0)                                                       return int.Parse("12");
+            if (DadosCalculoCst.issRetido == 2 && DadosCalculoCst.simplesNacional == 1)                 return 1;
+            else if (DadosCalculoCst.issRetido == 2 && DadosCalculoCst.valorIss > 0)                   return 0;
+            else if (DadosCalculoCst.issRetido == 1 && regimeTrib.ToUpper() == "S" && DadosCalculoCst.simplesNacional == 1) return 6;
+            else if (DadosCalculoCst.issRetido == 1 && regimeTrib.ToUpper() == "S")                       return 4;
+            else if (DadosCalculoCst.issRetido == 1 && DadosCalculoCst.simplesNacional == 2)              return 2;
+            else if (DadosCalculoCst.issRetido == 1 && DadosCalculoCst.simplesNacional == 1)              return 3;
+            else if (DadosCalculoCst.valorIss == 0)                                                       return 12;
             else                                                                                     return 0;
         }
 
@@ -1230,7 +1219,7 @@ namespace plugins
                     txtFile.WriteLine(codigoVerificacao);
                     txtFile.WriteLine(nrRps);
                     txtFile.WriteLine(seRps);
-                    txtFile.WriteLine((int)tipoRps);
+                    txtFile.WriteLine(tipoRps);
                 }
                 finally
                 {
