@@ -261,7 +261,7 @@ namespace plugins
 
             }
 
-            string natOpe = "";
+            string nomeMunicipioTomador = "";
             decimal valorIss = 0;
             decimal valorServico = 0;
             decimal baseCalculo = 0;
@@ -269,9 +269,9 @@ namespace plugins
             bool issZerado = false;
             /////////////////////////////////////////////////////
 
-            nfsetipos.tcInfDeclaracaoPrestacaoServico infDeclacao = envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico;
-            nfsetipos.tcInfRps inf = infDeclacao.Rps;
-            nfsetipos.tcDadosTomador tom = infDeclacao.Tomador;
+            nfsetipos.tcInfDeclaracaoPrestacaoServico infDeclaracao = envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico;
+            nfsetipos.tcInfRps inf = infDeclaracao.Rps;
+            nfsetipos.tcDadosTomador tom = infDeclaracao.Tomador;
 
             String CSTRps = "";
             String CFPSrps = "";
@@ -299,7 +299,7 @@ namespace plugins
 
             DadosIBGE ibge = new DadosIBGE();
             {
-                ibge.servico_CodMunicipio = infDeclacao.Servico.CodigoMunicipio;
+                ibge.servico_CodMunicipio = infDeclaracao.Servico.CodigoMunicipio;
                 ibge.prestador_CodMunicipio = envio.ComplementoLote.DadosPrestador.Endereco.CodigoMunicipio;
                 ibge.prestador_uf = envio.ComplementoLote.DadosPrestador.Endereco.Uf;
             }
@@ -310,7 +310,7 @@ namespace plugins
                 xmlEnvio = "";
                 xmlEnvio = xmlEnvio + "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\r";
                 xmlEnvio = xmlEnvio + "<xmlProcessamentoNfpseSimplificada>\r";
-                ibge.tomador_CodMunicipio = infDeclacao.Servico.CodigoMunicipio;
+                ibge.tomador_CodMunicipio = infDeclaracao.Servico.CodigoMunicipio;
                 ibge.tomador_uf = envio.ComplementoLote.DadosPrestador.Endereco.Uf;
 
                 baseCalculo = 0;
@@ -339,7 +339,7 @@ namespace plugins
                     xmlEnvio = xmlEnvio + "<dadosAdicionais>" + TextoXml(envio.ComplementoRps[0].Observacao) + "</dadosAdicionais>\r";
                 }
                 #endregion
-                xmlEnvio = xmlEnvio + "<dataEmissao>" + infDeclacao.Rps.DataEmissao.ToString("yyyy-MM-dd") + "</dataEmissao>\r";
+                xmlEnvio = xmlEnvio + "<dataEmissao>" + infDeclaracao.Rps.DataEmissao.ToString("yyyy-MM-dd") + "</dataEmissao>\r";
                 #region Identificação
                 xmlEnvio = xmlEnvio + "<identificacao>" + inf.IdentificacaoRps.Numero + "-" + inf.IdentificacaoRps.Serie + "-" + inf.IdentificacaoRps.Tipo + "</identificacao>\r";
 
@@ -362,7 +362,7 @@ namespace plugins
                         DadosCalculoCst.tipo = inf.IdentificacaoRps.Tipo;
                         DadosCalculoCst.seqServico = envio.ComplementoServicos[i].SeqServico;
                         DadosCalculoCst.issRetido = serv.IssRetido;
-                        DadosCalculoCst.simplesNacional = infDeclacao.OptanteSimplesNacional;
+                        DadosCalculoCst.simplesNacional = infDeclaracao.OptanteSimplesNacional;
                         DadosCalculoCst.valorIss = serv.Valores.ValorIss;
                         CST = CalcularCST(envio);
                         if (!String.IsNullOrEmpty(CSTRps)) CST = int.Parse(CSTRps);
@@ -484,7 +484,7 @@ namespace plugins
                     xmlEnvio = xmlEnvio + "<baseCalculo>0</baseCalculo>\r";
                 }
 
-                xmlEnvio = xmlEnvio + (!string.IsNullOrEmpty(CFPSrps) ? "<cfps>" + CFPSrps + "</cfps>\r" : "<cfps>" + CalcularCFPS(ibge, infDeclacao.Servico.IssRetido) + "</cfps>\r");
+                xmlEnvio = xmlEnvio + (!string.IsNullOrEmpty(CFPSrps) ? "<cfps>" + CFPSrps + "</cfps>\r" : "<cfps>" + CalcularCFPS(ibge, infDeclaracao.Servico.IssRetido) + "</cfps>\r");
 
                 // se tomador nao é de fora do Brasil
                 if (!tomadorEstrangeiro(tom))
@@ -504,7 +504,7 @@ namespace plugins
                 {
                     xmlEnvio = xmlEnvio + "<dadosAdicionais>" + TextoXml(envio.ComplementoRps[0].Observacao) + "</dadosAdicionais>\r";
                 }
-                xmlEnvio = xmlEnvio + "<dataEmissao>" + infDeclacao.Rps.DataEmissao.ToString("yyyy-MM-dd") + "</dataEmissao>\r";
+                xmlEnvio = xmlEnvio + "<dataEmissao>" + infDeclaracao.Rps.DataEmissao.ToString("yyyy-MM-dd") + "</dataEmissao>\r";
                 if (tom.Contato != null && tom.Contato.Email != null)
                 {
                     xmlEnvio = xmlEnvio + "<emailTomador>" + TextoXml(tom.Contato.Email) + "</emailTomador>\r";
@@ -532,7 +532,7 @@ namespace plugins
                         DadosCalculoCst.tipo = inf.IdentificacaoRps.Tipo;
                         DadosCalculoCst.seqServico = envio.ComplementoServicos[i].SeqServico;
                         DadosCalculoCst.issRetido = serv.IssRetido;
-                        DadosCalculoCst.simplesNacional = infDeclacao.OptanteSimplesNacional;
+                        DadosCalculoCst.simplesNacional = infDeclaracao.OptanteSimplesNacional;
                         DadosCalculoCst.valorIss = serv.Valores.ValorIss;
                         CST = CalcularCST(envio);
                         if (!String.IsNullOrEmpty(CSTRps)) CST = int.Parse(CSTRps);
@@ -605,7 +605,7 @@ namespace plugins
                         xmlEnvio = xmlEnvio + "</itemServico>\r";
                         valorIss = valorIss + envio.ComplementoServicos[i].Servico.Valores.ValorIss;
                         valorServico = valorServico + envio.ComplementoServicos[i].Servico.Valores.ValorServicos;
-                        natOpe = envio.ComplementoRps[0].NomeMunicipioTomador;
+                        nomeMunicipioTomador = envio.ComplementoRps[0].NomeMunicipioTomador;
 
                     }
                 }
@@ -619,7 +619,7 @@ namespace plugins
                 xmlEnvio = xmlEnvio + "<logradouroTomador>" + TextoXml(tom.Endereco.Endereco) + "</logradouroTomador>\r";
 
                 if (tomadorEstrangeiro(tom))
-                    xmlEnvio = xmlEnvio + "<nomeMunicipioTomador>" + TextoXml(natOpe) + "</nomeMunicipioTomador>\r";
+                    xmlEnvio = xmlEnvio + "<nomeMunicipioTomador>" + TextoXml(nomeMunicipioTomador) + "</nomeMunicipioTomador>\r";
 
                 xmlEnvio = xmlEnvio + "<numeroAEDF>" + Funcoes.FunGenericas.BuscaComplementosConfigurador(envio.ComplementoLote.DadosPrestador.IdentificacaoPrestador.CpfCnpj.Item, "AEDF") + "</numeroAEDF>\r";
                 xmlEnvio = xmlEnvio + "<numeroEnderecoTomador>" + TextoXml(tom.Endereco.Numero) + "</numeroEnderecoTomador>\r";
@@ -634,10 +634,10 @@ namespace plugins
                     }
                     else
                     {
-                        string cp = Funcoes.FunGenericas.BuscaCampoComplementoRps(envio, "CodigoPais", inf.IdentificacaoRps.Numero, inf.IdentificacaoRps.Serie, inf.IdentificacaoRps.Tipo);
-                        if(cp != "")
+                        string codigoPais = Funcoes.FunGenericas.BuscaCampoComplementoRps(envio, "CodigoPais", inf.IdentificacaoRps.Numero, inf.IdentificacaoRps.Serie, inf.IdentificacaoRps.Tipo);
+                        if(codigoPais != "")
                         {
-                            paisTomador = cp;
+                            paisTomador = codigoPais;
                         }
                         else
                         {
@@ -691,10 +691,10 @@ namespace plugins
                 if (listaCodigoVerificacao.Count > 0)
                 {
                     string protocolo = listaCnpjPrestador.Item(0).InnerText + "." + listaCodigoVerificacao.Item(0).InnerText;
-                    nfsetipos.tcIdentificacaoRps devolveNumRps = envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps;
-                    GravaCodigoVerificacao(protocolo, listaCodigoVerificacao.Item(0).InnerText, devolveNumRps.Numero, devolveNumRps.Serie, devolveNumRps.Tipo);
-                    string chaveRps = listaCnpjPrestador.Item(0).InnerText + "." + devolveNumRps.Numero +
-                        "." + devolveNumRps.Serie + "." + devolveNumRps.Tipo;
+                    nfsetipos.tcIdentificacaoRps identificacaoRps = envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps;
+                    GravaCodigoVerificacao(protocolo, listaCodigoVerificacao.Item(0).InnerText, identificacaoRps.Numero, identificacaoRps.Serie, identificacaoRps.Tipo);
+                    string chaveRps = listaCnpjPrestador.Item(0).InnerText + "." + identificacaoRps.Numero +
+                        "." + identificacaoRps.Serie + "." + identificacaoRps.Tipo;
                     GravaConsultaRps(chaveRps, listaCodigoVerificacao.Item(0).InnerText);
 
                     resp = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><EnviarLoteRpsResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\">" +
@@ -929,12 +929,12 @@ namespace plugins
                 request.Method = operacao;
                 request.Headers["Authorization"] = "Basic " + Convert.ToBase64String(System.Text.Encoding.Default.GetBytes(clientID + ":" + clientSecret));
                 request.ContentType = "application/x-www-form-urlencoded";
-                string teste = "grant_type=password&username=" + username;
-                teste = teste + "&password=" + password + "&client_id=" + clientID + "&client_secret=" + clientSecret;
+                string dadosRequisicao = "grant_type=password&username=" + username;
+                dadosRequisicao = dadosRequisicao + "&password=" + password + "&client_id=" + clientID + "&client_secret=" + clientSecret;
 
                 nfsecomum.Log.WriteLine("DADOS DA REQUISIÇÃO grant_type=password&username=" + username + "&password=***&client_id=" + clientID + "&client_secret=***");
                 System.Text.UTF8Encoding encoding = new System.Text.UTF8Encoding();
-                Byte[] byteArray = encoding.GetBytes(teste);
+                Byte[] byteArray = encoding.GetBytes(dadosRequisicao);
 
 
                 request.ContentLength = byteArray.Length;
